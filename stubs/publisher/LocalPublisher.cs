@@ -28,7 +28,7 @@ public static class LocalPublisher
 
         var game = Path.Combine(content, "game");
         var files = Directory.GetFiles(game, "*", SearchOption.AllDirectories).Order(StringComparer.Ordinal)
-            .Select(x => new ReleaseFile(Path.GetRelativePath(game, x).Replace('\\', '/'), new FileInfo(x).Length, Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(x))))).ToList();
+            .Select(x => new ReleaseFile(Path.GetRelativePath(game, x).Replace('\\', '/'), new FileInfo(x).Length, Hash(File.ReadAllBytes(x)))).ToList();
         using var zip = new MemoryStream();
         ZipFile.CreateFromDirectory(game, zip);
         var package = zip.ToArray();
@@ -36,8 +36,8 @@ public static class LocalPublisher
         var feed = new Feed
         {
             Posts = Json.Read<List<NewsPost>>(File.ReadAllText(Path.Combine(content, "news.json"))),
-            Game = new(values[1], "packages/" + packageName, package.Length, Convert.ToHexStringLower(SHA256.HashData(package)), files),
-            Launcher = values.Length == 4 ? new(values[3], "launcher/QuanoMex.exe", new FileInfo(values[2]).Length, Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(values[2])))) : null
+            Game = new(values[1], "packages/" + packageName, package.Length, Hash(package), files),
+            Launcher = values.Length == 4 ? new(values[3], "launcher/QuanoMex.exe", new FileInfo(values[2]).Length, Hash(File.ReadAllBytes(values[2]))) : null
         };
         var payload = Json.Write(feed);
         using var key = ECDsa.Create();
@@ -51,4 +51,5 @@ public static class LocalPublisher
         await app.StartAsync();
         return app;
     }
+    private static string Hash(byte[] data) => Convert.ToHexStringLower(SHA256.HashData(data));
 }
