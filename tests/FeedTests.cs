@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using QuanoMex.Core;
+using QuanoMex.Publisher;
 
 namespace QuanoMex.Tests;
 
@@ -32,9 +33,9 @@ public sealed class FeedTests(Server server) : IClassFixture<Server>
         Assert.Throws<InvalidDataException>(() => FeedSecurity.Verify(envelope with { Signature = "not base64!" }, Server.PublicKey));
         Assert.Throws<InvalidDataException>(() => FeedSecurity.Verify(null, Server.PublicKey));
         // Signed, but not a feed.
-        Assert.Throws<InvalidDataException>(() => FeedSecurity.Verify(Server.Sign("null"), Server.PublicKey));
-        Assert.Throws<JsonException>(() => FeedSecurity.Verify(Server.Sign("{\"posts\": null}"), Server.PublicKey));
-        Assert.Throws<JsonException>(() => FeedSecurity.Verify(Server.Sign("{\"game\": {\"version\": \"0.40.0\"}}"), Server.PublicKey));
+        Assert.Throws<InvalidDataException>(() => FeedSecurity.Verify(LocalPublisher.Sign("null"), Server.PublicKey));
+        Assert.Throws<JsonException>(() => FeedSecurity.Verify(LocalPublisher.Sign("{\"posts\": null}"), Server.PublicKey));
+        Assert.Throws<JsonException>(() => FeedSecurity.Verify(LocalPublisher.Sign("{\"game\": {\"version\": \"0.40.0\"}}"), Server.PublicKey));
     }
 
     [Fact]

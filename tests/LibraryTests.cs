@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using QuanoMex.Core;
+using QuanoMex.Publisher;
 
 namespace QuanoMex.Tests;
 
@@ -66,7 +67,7 @@ public sealed class LibraryTests(Server server) : IClassFixture<Server>, IDispos
         var game = FeedSecurity.Verify(record.Envelope, Server.PublicKey).Game!;
         foreach (var release in new[] { game with { Sha256 = new('0', 64) }, game with { Files = [game.Files[0] with { Sha256 = new('0', 64) }, game.Files[1]] } })
         {
-            var forged = record with { Envelope = Server.Sign(Json.Write(new Feed { Game = release })) };
+            var forged = record with { Envelope = LocalPublisher.Sign(Json.Write(new Feed { Game = release })) };
             await Assert.ThrowsAsync<InvalidDataException>(() => Library.InstallAsync(forged, null, default));
             Assert.Null(Library.Current());
             Assert.False(File.Exists(Path.Combine(root, "Garnenia.exe")));

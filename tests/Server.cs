@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-using System.Text;
 using Microsoft.AspNetCore.Builder;
 using QuanoMex.Core;
 using QuanoMex.Publisher;
@@ -23,16 +21,6 @@ public sealed class Server : IAsyncLifetime
     }
     public Task InitializeAsync() => StartAsync(Path.Combine(Repository, "stubs", "publisher", "sample"), "0.40.0");
     public async Task DisposeAsync() { if (app != null) await app.DisposeAsync(); }
-
-    /// <summary>
-    /// Signs a payload with the stand-in's key, as the publisher does.
-    /// </summary>
-    public static SignedFeed Sign(string payload)
-    {
-        using var key = ECDsa.Create();
-        key.ImportFromPem(File.ReadAllText(Path.Combine(Repository, "stubs", "publisher", "signing-key.pem")));
-        return new(payload, Convert.ToBase64String(key.SignData(Encoding.UTF8.GetBytes(payload), HashAlgorithmName.SHA256)));
-    }
     private static string FindRepository(string folder) => File.Exists(Path.Combine(folder, "QuanoMex.slnx")) ? folder : FindRepository(Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(folder))!);
 }
 

@@ -39,10 +39,7 @@ public static class LocalPublisher
             Game = new(values[1], "packages/" + packageName, package.Length, Hash(package), files),
             Launcher = values.Length == 4 ? new(values[3], "launcher/QuanoMex.exe", new FileInfo(values[2]).Length, Hash(File.ReadAllBytes(values[2]))) : null
         };
-        var payload = Json.Write(feed);
-        using var key = ECDsa.Create();
-        key.ImportFromPem(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "signing-key.pem")));
-        var signed = Json.Write(new SignedFeed(payload, Convert.ToBase64String(key.SignData(Encoding.UTF8.GetBytes(payload), HashAlgorithmName.SHA256))));
+        var signed = Json.Write(Sign(Json.Write(feed)));
 
         app.MapGet("/feed.json", () => Results.Text(signed, "application/json"));
         app.MapGet("/packages/" + packageName, () => Results.Bytes(package, "application/zip", enableRangeProcessing: true));
@@ -50,6 +47,15 @@ public static class LocalPublisher
         if (Directory.Exists(Path.Combine(content, "images"))) app.UseStaticFiles(new StaticFileOptions { FileProvider = new PhysicalFileProvider(Path.Combine(content, "images")), RequestPath = "/images" });
         await app.StartAsync();
         return app;
+    }
+    /// <summary>
+    /// Signs a feed payload with signing-key.pem, as the studio's publisher does.
+    /// </summary>
+    public static SignedFeed Sign(string payload)
+    {
+        using var key = ECDsa.Create();
+        key.ImportFromPem(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "signing-key.pem")));
+        return new(payload, Convert.ToBase64String(key.SignData(Encoding.UTF8.GetBytes(payload), HashAlgorithmName.SHA256)));
     }
     private static string Hash(byte[] data) => Convert.ToHexStringLower(SHA256.HashData(data));
 }
