@@ -77,8 +77,9 @@ public static class LauncherMaintenance
         File.Copy(destination, updater);
         var startInfo = new ProcessStartInfo(updater) { UseShellExecute = false, CreateNoWindow = true };
         // The order is process id, target, folder. ApplyUpdateAsync reads them at the flag's index
-        // plus 1, 2 and 3.
+        // plus 1, 2 and 3. A review run hands on its flag and state folder, which holds the folder.
         startInfo.ArgumentList.Add("--apply-launcher-update"); startInfo.ArgumentList.Add(Environment.ProcessId.ToString()); startInfo.ArgumentList.Add(destination); startInfo.ArgumentList.Add(directory);
+        if (Environment.GetCommandLineArgs().Contains("--review")) { startInfo.ArgumentList.Add("--review"); startInfo.ArgumentList.Add(App.StateRoot); }
         if (Process.Start(startInfo) == null) throw new IOException("The launcher updater could not be started.");
     }
     public static async Task ApplyUpdateAsync(string[] args)

@@ -460,6 +460,8 @@ public partial class MainWindow : Window
     private async void SaveFeed_Click(object sender, RoutedEventArgs e)
     {
         if (busy) return;
+        // A refresh still running for the old address would skip the new one and then show its feed.
+        if (refreshing) { SetStatus("Checking for updates", "Wait for the check to finish before changing the update address."); return; }
         try
         {
             // An address that TransportUri rejects throws before the setting is changed and is
