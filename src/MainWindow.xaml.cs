@@ -143,13 +143,13 @@ public partial class MainWindow : Window
         NewsPage.Visibility = page == "News" ? Visibility.Visible : Visibility.Collapsed;
         ArticlePage.Visibility = page == "Article" ? Visibility.Visible : Visibility.Collapsed;
         SettingsPage.Visibility = page == "Settings" ? Visibility.Visible : Visibility.Collapsed;
-        foreach (var item in new[] { (HomeNav, "Home"), (NewsNav, "News"), (SettingsNav, "Settings") })
+        foreach (var (nav, name) in new[] { (HomeNav, "Home"), (NewsNav, "News"), (SettingsNav, "Settings") })
         {
             // The article page keeps the News tab highlighted.
-            var active = item.Item2 == page || (page == "Article" && item.Item2 == "News");
-            item.Item1.Background = Brushes.Transparent;
-            item.Item1.BorderBrush = active ? (Brush)FindResource("Gold") : Brushes.Transparent;
-            item.Item1.Foreground = (Brush)FindResource(active ? "Ink" : "Muted");
+            var active = name == page || (page == "Article" && name == "News");
+            nav.Background = Brushes.Transparent;
+            nav.BorderBrush = active ? (Brush)FindResource("Gold") : Brushes.Transparent;
+            nav.Foreground = (Brush)FindResource(active ? "Ink" : "Muted");
         }
         ContentScroll.ScrollToTop();
     }
@@ -194,7 +194,7 @@ public partial class MainWindow : Window
             // WORLD." over "BIG CHANGES". A match at index 0 is not split.
             HeroHeadline.Text = sentence > 0 ? title[..(sentence + 1)] + "\n" + title[(sentence + 2)..] : title;
             HeroSummary.Text = hero.Summary;
-            HeroEyebrow.Text = hero.Category.ToUpperInvariant() + (feed?.Game is { } release2 ? " / V" + release2.Version : "");
+            HeroEyebrow.Text = hero.Category.ToUpperInvariant() + (feed?.Game is { } game ? " / V" + game.Version : "");
             HeroNewsButton.Content = hero.Category == "Update" ? "READ PATCH NOTES  →" : "READ STORY  →";
         }
         else
