@@ -94,7 +94,7 @@ public sealed class InstallerWindow : Window
         note.Text = "Installing your launcher...";
         try
         {
-            await LauncherMaintenance.InstallAsync(null, null, null);
+            await LauncherMaintenance.InstallAsync();
             note.Text = "You're ready. A Garnenia shortcut is on your desktop and Start menu.";
             install.Content = "Done";
             // Swapping handlers makes the same button close the window after success; leaving

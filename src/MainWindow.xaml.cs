@@ -210,7 +210,7 @@ public partial class MainWindow : Window
         var button = new Button
         {
             Padding = new(0),
-            HorizontalContentAlignment = System.Windows.HorizontalAlignment.Stretch,
+            HorizontalContentAlignment = HorizontalAlignment.Stretch,
             VerticalContentAlignment = VerticalAlignment.Stretch,
             Background = Brushes.Transparent,
             BorderBrush = (Brush)FindResource("Line"),
@@ -231,7 +231,7 @@ public partial class MainWindow : Window
         copy.Children.Add(new TextBlock { Text = post.Title, FontSize = compact ? 17 : 23, FontWeight = FontWeights.SemiBold, TextWrapping = compact ? TextWrapping.NoWrap : TextWrapping.Wrap, TextTrimming = TextTrimming.CharacterEllipsis });
         copy.Children.Add(new TextBlock { Text = post.Summary, FontSize = compact ? 12 : 14, Foreground = (Brush)FindResource("Muted"), TextWrapping = compact ? TextWrapping.NoWrap : TextWrapping.Wrap, TextTrimming = TextTrimming.CharacterEllipsis, Margin = new(0, 6, 0, 0) });
         grid.Children.Add(copy);
-        var arrow = new TextBlock { Text = "↗", FontSize = 20, Foreground = (Brush)FindResource("Gold"), VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = System.Windows.HorizontalAlignment.Right };
+        var arrow = new TextBlock { Text = "↗", FontSize = 20, Foreground = (Brush)FindResource("Gold"), VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Right };
         Grid.SetColumn(arrow, 2);
         grid.Children.Add(arrow);
         button.Content = grid;
